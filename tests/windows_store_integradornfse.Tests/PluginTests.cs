@@ -1,5 +1,8 @@
 using System;
 using System.IO;
+using System.Security.Cryptography.X509Certificates;
+using System.Security.Cryptography.Xml;
+using System.Xml;
 using System.Xml.Serialization;
 using Xunit;
 
@@ -60,6 +63,21 @@ namespace windows_store_integradornfse.Tests
 
             Assert.Contains("<ListaMensagemRetorno><MensagemRetorno><Codigo>E78</Codigo><Mensagem>NFS-e inexistente.</Mensagem><Correcao>Informe o número correto.</Correcao>", Compacta(resposta));
             Assert.DoesNotContain("RetCancelamento", resposta);
+        }
+
+        [Fact]
+        public void AssinaXMLAssinaOElementoPeloIdComRsaSha1()
+        {
+            XmlDocument xml = new XmlDocument();
+            xml.LoadXml("<Pedido><InfPedidoCancelamento id=\"c1\"><Numero>1</Numero></InfPedidoCancelamento></Pedido>");
+            X509Certificate2 certificado = new X509Certificate2(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "teste.pfx"), "1234");
+            nfsecomum.AssinadorXml.AssinaXML(certificado, "InfPedidoCancelamento", null, null, ref xml);
+
+            SignedXml conferencia = new SignedXml(xml);
+            conferencia.LoadXml((XmlElement)xml.DocumentElement.LastChild);
+            Assert.True(conferencia.CheckSignature());
+            Assert.Equal(SignedXml.XmlDsigRSASHA1Url, conferencia.SignatureMethod);
+            Assert.Equal("#c1", ((Reference)conferencia.SignedInfo.References[0]).Uri);
         }
 
         public static string Compacta(string xml)
