@@ -226,6 +226,8 @@ namespace stub_governancabrasil
         {
             string cnpj = V(envio, "Prestador", "Cnpj");
             string numero = V(envio, "NumeroNfse");
+            if (cnpj == "")
+                return Erro("ConsultarNfseResposta", "E46", "CNPJ do prestador não informado.", "Informe o CNPJ do prestador.");
             return new XElement(NS + "ConsultarNfseResposta", new XElement(NS + "ListaNfse",
                 notas.Where(n => n.Cnpj == cnpj && MesmoNumero(n.Numero, numero)).Select(n => new XElement(n.CompNfse))));
         }

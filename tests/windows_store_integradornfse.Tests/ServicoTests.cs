@@ -3,6 +3,7 @@ using System.IO;
 using System.Net;
 using System.Net.Sockets;
 using System.Security.Cryptography.X509Certificates;
+using System.Text.RegularExpressions;
 using System.Xml.Serialization;
 using Xunit;
 
@@ -74,6 +75,22 @@ namespace windows_store_integradornfse.Tests
             plugin.BeltaroEnviarLoteRps(semCnpj, url, certificado, ref resposta);
             Assert.Contains("<ListaMensagemRetorno>", resposta);
             Assert.DoesNotContain("<Protocolo>", resposta);
+
+            // so a RPS 1 tem o ISS retido: so a tag Valores dela leva o ValorIssRetido
+            nfsetipos.BeltaroEnviarLoteRpsEnvio issRetido = Le<nfsetipos.BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps.xml");
+            issRetido.EnviarLoteRpsEnvio.LoteRps.ListaRps[0].InfDeclaracaoPrestacaoServico.Servico.IssRetido = 1;
+            plugin.BeltaroEnviarLoteRps(issRetido, url, certificado, ref resposta);
+            string log = File.ReadAllText(Arquivo("integrador.log"));
+            string enviado = log.Substring(log.LastIndexOf("<EnviarLoteRpsEnvio"));
+            enviado = enviado.Substring(0, enviado.IndexOf("</EnviarLoteRpsEnvio>"));
+            Assert.Single(Regex.Matches(enviado, "<ValorIssRetido>"));
+            Assert.Contains("<ValorIssRetido>50.00</ValorIssRetido>", enviado);
+
+            // prestador em 4101408, servico em outro municipio e a RPS 2 com tomador sem endereco
+            nfsetipos.BeltaroEnviarLoteRpsEnvio semEndereco = Le<nfsetipos.BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps.xml");
+            semEndereco.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio = 4101408;
+            plugin.BeltaroEnviarLoteRps(semEndereco, url, certificado, ref resposta);
+            Assert.Contains("<Protocolo>", resposta);
         }
 
         [Fact]
@@ -82,7 +99,7 @@ namespace windows_store_integradornfse.Tests
             string resposta = "";
             plugin.BeltaroEnviarLoteRpsSincrono(Le<nfsetipos.BeltaroEnviarLoteRpsEnvio>("EnviarLoteRps.xml"), url, certificado, 3, 0, ref resposta);
             resposta = PluginTests.Compacta(resposta);
-            Assert.Contains("<Situacao>4</Situacao><ListaNfse><CompNfse><Nfse versao=\"2.00\"><InfNfse Id=\"nfse202600000000001\"><Numero>1</Numero>", resposta);
+            Assert.Contains("<Situacao>4</Situacao><ListaNfse><CompNfse><Nfse versao=\"2.00\"><InfNfse Id=\"nfse" + DateTime.Now.Year + "00000000001\"><Numero>1</Numero>", resposta);
 
             string urlDemorada = UrlLivre();
             HttpListener demorado = stub_governancabrasil.Servidor.Inicia(urlDemorada, 600);
@@ -102,7 +119,9 @@ namespace windows_store_integradornfse.Tests
         public void ConsultarLoteRpsDevolveNfseOuErrosDoLote()
         {
             Envia(url);
-            Assert.Contains("<Situacao>4</Situacao><ListaNfse><CompNfse>", ConsultaLote(url));
+            string lote = ConsultaLote(url);
+            Assert.Contains("<Situacao>4</Situacao><ListaNfse><CompNfse>", lote);
+            Assert.Equal(2, Regex.Matches(lote, "<CompNfse>").Count);
 
             // o lote 2 repete as RPS ja convertidas em NFS-e
             Envia(url);
@@ -122,7 +141,7 @@ namespace windows_store_integradornfse.Tests
             nfsetipos.BeltaroCancelarNfseEnvio envio = Le<nfsetipos.BeltaroCancelarNfseEnvio>("CancelarNfse.xml");
             string resposta = "";
             plugin.BeltaroCancelarNfse(envio, url, certificado, ref resposta);
-            Assert.Contains("<Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>202600000000001</Numero>", resposta);
+            Assert.Contains("<Confirmacao><Pedido><InfPedidoCancelamento><IdentificacaoNfse><Numero>" + DateTime.Now.Year + "00000000001</Numero>", resposta);
 
             envio.CancelarNfseEnvio.Pedido.InfPedidoCancelamento.IdentificacaoNfse.Numero = "99";
             plugin.BeltaroCancelarNfse(envio, url, certificado, ref resposta);
@@ -141,11 +160,15 @@ namespace windows_store_integradornfse.Tests
             nfsetipos.BeltaroConsultarNfseEnvio envio = Le<nfsetipos.BeltaroConsultarNfseEnvio>("ConsultarNfse.xml");
             string resposta = "";
             plugin.BeltaroConsultarNfse(envio, url, certificado, ref resposta);
-            Assert.Contains("<ListaNfse><CompNfse><Nfse versao=\"2.00\"><InfNfse Id=\"nfse202600000000001\"><Numero>1</Numero>", PluginTests.Compacta(resposta));
+            Assert.Contains("<ListaNfse><CompNfse><Nfse versao=\"2.00\"><InfNfse Id=\"nfse" + DateTime.Now.Year + "00000000001\"><Numero>1</Numero>", PluginTests.Compacta(resposta));
 
             envio.ConsultarNfseFaixaEnvio.Faixa.NumeroNfseInicial = "99";
             plugin.BeltaroConsultarNfse(envio, url, certificado, ref resposta);
             Assert.Contains("<Codigo>E999</Codigo>", resposta);
+
+            envio.ConsultarNfseFaixaEnvio.Prestador.CpfCnpj.Item = "";
+            plugin.BeltaroConsultarNfse(envio, url, certificado, ref resposta);
+            Assert.Contains("<ListaMensagemRetorno><MensagemRetorno><Codigo>E46</Codigo>", PluginTests.Compacta(resposta));
         }
 
         [Fact]

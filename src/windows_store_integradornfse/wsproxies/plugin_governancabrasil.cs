@@ -63,13 +63,22 @@ namespace plugins
             stream.Read(bytesEnvio, 0, (int)stream.Length);
             string envioConvertido = System.Text.Encoding.UTF8.GetString(bytesEnvio).Replace("xmlns=\"" + NAMESPACE + "\"", "");
 
-            //Montando tag ValorIssRetido que nao esta sendo adicionada a tag Valores pela serializacao
-            if (nfse.LoteRps.ListaRps[0].InfRps.Servico.Valores.IssRetido == 1)
+            //Montando tag ValorIssRetido que nao esta sendo adicionada a tag Valores pela serializacao, na tag Valores de cada RPS
+            int iPosFimValores = 0;
+            foreach (tcRps rps in nfse.LoteRps.ListaRps)
             {
-                if (envioConvertido.Contains("<DescontoIncondicionado>"))
-                    envioConvertido = envioConvertido.Replace("<DescontoIncondicionado>", "<ValorIssRetido>" + nfse.LoteRps.ListaRps[0].InfRps.Servico.Valores.ValorIssRetido.ToString("########0.00").Replace(',', '.') + "</ValorIssRetido><DescontoIncondicionado>");
-                else
-                    envioConvertido = envioConvertido.Replace("</Valores>", "<ValorIssRetido>" + nfse.LoteRps.ListaRps[0].InfRps.Servico.Valores.ValorIssRetido.ToString("########0.00").Replace(',', '.') + "</ValorIssRetido></Valores>");
+                int iPosIniValores = envioConvertido.IndexOf("<Valores>", iPosFimValores);
+                iPosFimValores = envioConvertido.IndexOf("</Valores>", iPosIniValores) + 10;
+                string valores = envioConvertido.Substring(iPosIniValores, iPosFimValores - iPosIniValores);
+                if (rps.InfRps.Servico.Valores.IssRetido == 1)
+                {
+                    if (valores.Contains("<DescontoIncondicionado>"))
+                        valores = valores.Replace("<DescontoIncondicionado>", "<ValorIssRetido>" + rps.InfRps.Servico.Valores.ValorIssRetido.ToString("########0.00").Replace(',', '.') + "</ValorIssRetido><DescontoIncondicionado>");
+                    else
+                        valores = valores.Replace("</Valores>", "<ValorIssRetido>" + rps.InfRps.Servico.Valores.ValorIssRetido.ToString("########0.00").Replace(',', '.') + "</ValorIssRetido></Valores>");
+                    envioConvertido = envioConvertido.Substring(0, iPosIniValores) + valores + envioConvertido.Substring(iPosFimValores);
+                    iPosFimValores = iPosIniValores + valores.Length;
+                }
             }
 
             nfsecomum.Log.WriteLine("ENVIO" + " convertido" + "\r\n" + envioConvertido);
@@ -160,7 +169,8 @@ namespace plugins
                     // busca por sucesso ou falha
                     iPosIni = resposta.IndexOf("<Situacao>") + 10;
                     iPosFinal = resposta.IndexOf("</Situacao>");
-                    Situacao = resposta.Substring(iPosIni, (iPosFinal - iPosIni));
+                    // sem Situacao a prefeitura respondeu com erro: segue como processado com erro e a consulta do lote devolve as mensagens
+                    Situacao = (iPosFinal < 0) ? "3" : resposta.Substring(iPosIni, (iPosFinal - iPosIni));
 
                     // caso nao tenha sucesso ou falha, tenta novamente apos X segundos ate a quantidade de tentativas estipuladas no config.xml
                     if (!((Situacao.Equals("3")) || (Situacao.Equals("4"))))
@@ -423,7 +433,7 @@ namespace plugins
             retorno.LoadXml(retornoWebservice);
             XmlNodeList ListaNfse = retorno.GetElementsByTagName("ListaNfse", "*");
             XmlNodeList ListaMensagemRetorno = retorno.GetElementsByTagName("ListaMensagemRetorno", "*");
-            if (ListaNfse[0].InnerText.Trim().Equals(""))
+            if (ListaNfse[0] != null && ListaNfse[0].InnerText.Trim().Equals(""))
             {
                 resposta = "<ConsultarNfseFaixaResposta><ListaMensagemRetorno><MensagemRetorno><Codigo>E999</Codigo><descricao>Mensagem da prefeitura está vazia.</descricao><Correcao>Tente novamente mais tarde.</Correcao></MensagemRetorno></ListaMensagemRetorno></ConsultarNfseFaixaResposta>";
             }
@@ -778,7 +788,7 @@ namespace plugins
                             // Excessão Vitória Cnpj incluido econforme rejeição 046. Acertado com consultoria em 13/02/2017
                             if (envio.ComplementoLote.DadosPrestador.Endereco.CodigoMunicipio == 4101408)
                             {
-                                if (orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.CodigoMunicipio == 4101408 || oTomador.Endereco.CodigoMunicipio == 4101408 )
+                                if (orig.LoteRps.ListaRps[i].InfDeclaracaoPrestacaoServico.Servico.CodigoMunicipio == 4101408 || (oTomador.Endereco != null && oTomador.Endereco.CodigoMunicipio == 4101408))
                                 {
                                     dTomador.IdentificacaoTomador.InscricaoMunicipal = oTomador.IdentificacaoTomador.InscricaoMunicipal;
                                 }   
@@ -847,14 +857,17 @@ namespace plugins
                     dest.Situacao = 4; //Processado com Sucesso
                     dest.Item = new nfsetipos.ConsultarLoteRpsRespostaListaNfse();
 
-                    nfsetipos.tcCompNfse[] dCompNfse = new nfsetipos.tcCompNfse[1];
-                    dCompNfse[0] = new nfsetipos.tcCompNfse();
-                    dCompNfse[0].Nfse = new nfsetipos.tcNfse();
-                    dCompNfse[0].Nfse.versao = "2.00";
-                    dCompNfse[0].Nfse.InfNfse = new nfsetipos.tcInfNfse();
-                    nfse_governancabrasil.tcInfNfse oNfseOrig = oRetorno.CompNfse[0].Nfse.InfNfse;
-                    nfsetipos.tcInfNfse oNfseDest = dCompNfse[0].Nfse.InfNfse;
-                    ConverteNfse(oNfseOrig, oNfseDest);
+                    nfsetipos.tcCompNfse[] dCompNfse = new nfsetipos.tcCompNfse[oRetorno.CompNfse.Length];
+                    for (int i = 0; i < dCompNfse.Length; i++)
+                    {
+                        dCompNfse[i] = new nfsetipos.tcCompNfse();
+                        dCompNfse[i].Nfse = new nfsetipos.tcNfse();
+                        dCompNfse[i].Nfse.versao = "2.00";
+                        dCompNfse[i].Nfse.InfNfse = new nfsetipos.tcInfNfse();
+                        nfse_governancabrasil.tcInfNfse oNfseOrig = oRetorno.CompNfse[i].Nfse.InfNfse;
+                        nfsetipos.tcInfNfse oNfseDest = dCompNfse[i].Nfse.InfNfse;
+                        ConverteNfse(oNfseOrig, oNfseDest);
+                    }
 
                     ((nfsetipos.ConsultarLoteRpsRespostaListaNfse)dest.Item).CompNfse = dCompNfse;
                 }
