@@ -69,9 +69,9 @@ namespace plugins
             {
                 int iPosIniValores = envioConvertido.IndexOf("<Valores>", iPosFimValores);
                 iPosFimValores = envioConvertido.IndexOf("</Valores>", iPosIniValores) + 10;
-                string valores = envioConvertido.Substring(iPosIniValores, iPosFimValores - iPosIniValores);
                 if (rps.InfRps.Servico.Valores.IssRetido == 1)
                 {
+                    string valores = envioConvertido.Substring(iPosIniValores, iPosFimValores - iPosIniValores);
                     if (valores.Contains("<DescontoIncondicionado>"))
                         valores = valores.Replace("<DescontoIncondicionado>", "<ValorIssRetido>" + rps.InfRps.Servico.Valores.ValorIssRetido.ToString("########0.00").Replace(',', '.') + "</ValorIssRetido><DescontoIncondicionado>");
                     else
