@@ -770,7 +770,7 @@ namespace plugins
                     dInfRps.Tomador = new nfse_governancabrasil.tcDadosTomador();
 
                     tcDadosTomador dTomador = dInfRps.Tomador;
-                    nfsetipos.tcDadosTomador oTomador = oInf.Tomador; ;
+                    nfsetipos.tcDadosTomador oTomador = oInf.Tomador;
 
                     if (oInf.Tomador != null)
                     {
